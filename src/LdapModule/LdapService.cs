@@ -95,7 +95,7 @@ namespace EvreNia.Ldap
             }
 
             LdapConnection ldapCon =
-                new(new LdapDirectoryIdentifier(server: ldapServer, port: ldapPort))
+                new(new LdapDirectoryIdentifier(server: ldapServer, portNumber: ldapPort))
                 {
                     AuthType = authType
                 };

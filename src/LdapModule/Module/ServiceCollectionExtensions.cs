@@ -8,7 +8,7 @@ namespace EvreNia.Ldap.Module
         public static void AddLdapModule(this IServiceCollection services, IConfiguration configuration)
         {
             // Register the LDAP service
-            services.AddScoped<ILdapService, LdapService>();
+            services.AddScoped<ILdapService>(provider => ActivatorUtilities.CreateInstance<LdapService>(provider, configuration));
         }
     }
 }

@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.DirectoryServices.Protocols;
+using System.Linq;
+using EvreNia.Ldap;
+using EvreNia.Ldap.Module;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using static EvreNia.Ldap.LdapService;
+
+namespace EvreNia.Ldap.Tests
+{
+    // Runs against the Samba AD domain controller that scripts/start-ad.sh starts on loopback.
+    public class LdapServiceTests
+    {
+        private static ILdapService Service(string server = "localhost", string port = "389")
+        {
+            IConfiguration configuration = new ConfigurationBuilder()
+                .AddInMemoryCollection(new Dictionary<string, string?>
+                {
+                    ["ApplicationStartup:LdapServer"] = server,
+                    ["ApplicationStartup:LdapPort"] = port,
+                    ["ApplicationStartup:DomainForAD"] = "EXAMPLE",
+                })
+                .Build();
+            ServiceCollection services = new();
+            services.AddLogging();
+            services.AddLdapModule(configuration);
+            return services.BuildServiceProvider().GetRequiredService<ILdapService>();
+        }
+
+        [Fact]
+        public void LogInUser_RightPassword_BindsTheConnection()
+        {
+            ILdapService service = Service();
+
+            Assert.Equal(LdapLoginError.None, service.LogInUser("alice", "Al1ce!Pass"));
+            Assert.NotNull(((LdapService)service).Connection);
+        }
+    }
+}
