@@ -30,8 +30,8 @@ namespace EvreNia.Ldap
             ldapPort = int.Parse(_configuration.GetValue<string>("ApplicationStartup:LdapPort"));
             domainForAD = _configuration.GetValue<string>("ApplicationStartup:DomainForAD");
 
-            adUserLockedOutErrorCode = _configuration.GetValue<string>("ApplicationStartup:ADUserLockedOutErrorCode") ?? "52e";
-            adUserInvalidCredentialsErrorCode = _configuration.GetValue<string>("ApplicationStartup:ADInvalidCredentialsErrorCode") ?? "775";
+            adUserLockedOutErrorCode = _configuration.GetValue<string>("ApplicationStartup:ADUserLockedOutErrorCode") ?? "775";
+            adUserInvalidCredentialsErrorCode = _configuration.GetValue<string>("ApplicationStartup:ADInvalidCredentialsErrorCode") ?? "52e";
         }
         
         /// <summary>

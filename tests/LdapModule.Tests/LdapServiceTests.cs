@@ -37,5 +37,29 @@ namespace EvreNia.Ldap.Tests
             Assert.Equal(LdapLoginError.None, service.LogInUser("alice", "Al1ce!Pass"));
             Assert.NotNull(((LdapService)service).Connection);
         }
+
+        [Fact]
+        public void LogInUser_WrongPassword_AnswersWrongUserNameOrPassword()
+        {
+            Assert.Equal(LdapLoginError.WrongUserNameOrPassword, Service().LogInUser("alice", "wrong"));
+        }
+
+        [Fact]
+        public void LogInUser_AfterThreeWrongPasswords_AnswersUserLockedOut()
+        {
+            ILdapService service = Service();
+            for (int i = 0; i < 3; i++)
+            {
+                service.LogInUser("bob", "wrong");
+            }
+
+            Assert.Equal(LdapLoginError.UserLockedOut, service.LogInUser("bob", "B0b!Pass"));
+        }
+
+        [Fact]
+        public void LogInUser_NoServer_AnswersActiveDirectoryUnavailable()
+        {
+            Assert.Equal(LdapLoginError.ActiveDirectoryUnavailable, Service("127.0.0.2", "636").LogInUser("alice", "Al1ce!Pass"));
+        }
     }
 }
