@@ -61,5 +61,19 @@ namespace EvreNia.Ldap.Tests
         {
             Assert.Equal(LdapLoginError.ActiveDirectoryUnavailable, Service("127.0.0.2", "636").LogInUser("alice", "Al1ce!Pass"));
         }
+
+        [Fact]
+        public void SearchInAD_TwoOUs_AnswersOneResponsePerOU()
+        {
+            List<SearchResponse?> responses = LdapService.SearchInAD(
+                "localhost", 389, "EXAMPLE", "alice", "Al1ce!Pass",
+                new List<string> { "OU=Staff,DC=example,DC=test", "CN=Users,DC=example,DC=test" },
+                "(objectClass=user)", SearchScope.Subtree, "sAMAccountName");
+
+            Assert.Equal(2, responses.Count);
+            IEnumerable<object> names = responses[0]!.Entries.Cast<SearchResultEntry>()
+                .Select(entry => entry.Attributes["sAMAccountName"][0]);
+            Assert.Equal(new[] { "alice", "bob" }, names.OrderBy(name => name));
+        }
     }
 }
