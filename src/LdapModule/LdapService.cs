@@ -128,6 +128,12 @@ namespace EvreNia.Ldap
 
         public LdapLoginError LogInUser(string userName, string password)
         {
+            // A simple bind with an empty password is an anonymous bind that the server may accept.
+            if (string.IsNullOrEmpty(password))
+            {
+                return LdapLoginError.WrongUserNameOrPassword;
+            }
+
             try
             {
                 Connection = LogIn(userName, password, domainForAD, ldapServer, ldapPort);
