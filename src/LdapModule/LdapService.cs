@@ -91,7 +91,7 @@ namespace EvreNia.Ldap
             {
                 authType = AuthType.Basic;
 
-                username = OperatingSystem.IsWindows() ? username : domainForAD + "\\" + username;
+                username = domainForAD + "\\" + username;
             }
 
             LdapConnection ldapCon =
