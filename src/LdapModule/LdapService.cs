@@ -66,7 +66,7 @@ namespace EvreNia.Ldap
             string? username, string? password, List<string> targetOUs, 
             string? query, SearchScope scope, params string[] attributeList)
         {
-            List<SearchResponse?> searchRoots = new();
+            List<SearchResponse?> searchResponses = new();
 
             LdapConnection ldapCon = LogIn(username, password, domainForAD, ldapServer, ldapPort);
 
@@ -74,13 +74,13 @@ namespace EvreNia.Ldap
             {
                 SearchRequest searchRequest = new(ou, query, scope, attributeList);
 
-                SearchResponse searchRoot =
+                SearchResponse searchResponse =
                     (SearchResponse)ldapCon.SendRequest(searchRequest);
 
-                searchRoots.Add(searchRoot);
+                searchResponses.Add(searchResponse);
             }
 
-            return searchRoots;
+            return searchResponses;
         }
 
         private static LdapConnection LogIn(string? username, string? password, string domainForAD, string ldapServer, int ldapPort)
